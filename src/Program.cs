@@ -12,7 +12,7 @@ namespace LucyGridNode
         static void Main(string[] args)
         {
             // WORKER mode needs an endpoint argument too; a lone "WORKER" falls back to SERVER.
-            if (args.Length > 1 && args[0] == "WORKER") LucyGrid.GridUtils.Mode = LucyGrid.GridUtils.ActorType.WORKER; else LucyGrid.GridUtils.Mode = LucyGrid.GridUtils.ActorType.SERVER;
+            if (args.Length > 1 && args[0] == "WORKER") GridUtils.Mode = GridUtils.ActorType.WORKER; else GridUtils.Mode = GridUtils.ActorType.SERVER;
 
             int exitcode = 0;
             try
@@ -42,10 +42,10 @@ namespace LucyGridNode
         private static string[] AttachToAny(string[] args)
         {
             var wait = new ManualResetEvent(false);
-            LucyGrid.GridComm comm = new GridComm().StartListener(null,
-                (LucyGrid.GridCommEvents ev, JObject o) =>
+            GridComm comm = new GridComm().StartListener(null,
+                (GridCommEvents ev, JObject o) =>
                 {
-                    if (ev == LucyGrid.GridCommEvents.TEST_COMMUNICATION)
+                    if (ev == GridCommEvents.TEST_COMMUNICATION)
                     {
                         // Overwrites the caller's array in place; later messages can replace the
                         // endpoint again.
