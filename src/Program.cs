@@ -19,7 +19,7 @@ namespace LucyGridNode
             {
                 // "*" as the second argument means take the endpoint from the first test message
                 // heard.
-                if ("*".Equals((args.Skip(1)).FirstOrDefault())) args = AttachToAny(args);
+                if ("*".Equals(args.Skip(1).FirstOrDefault())) args = AttachToAny(args);
                 new GridNode(GridUtils.Mode, args.Length>1?args[1]:null);
                 GridUtils.NotifyLog("NODE,INFO", "GridNode end");
                 
@@ -42,7 +42,7 @@ namespace LucyGridNode
         private static string[] AttachToAny(string[] args)
         {
             var wait = new ManualResetEvent(false);
-            GridComm comm = new GridComm().StartListener(null,
+            new GridComm().StartListener(null,
                 (GridCommEvents ev, JObject o) =>
                 {
                     if (ev == GridCommEvents.TEST_COMMUNICATION)
